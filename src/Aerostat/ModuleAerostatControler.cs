@@ -196,7 +196,7 @@ namespace Aerostat
             double currentDensityKgPerM3 = vessel.mainBody.GetDensity(currentPressirePascals, currentTemperatureKelvin);
 
                 // remove the density of the envelope gas
-            currentDensityKgPerM3 -= ModuleGasCell.resourceInfo[(int)ModuleGasCell.engGasType.hydrogen].KgPerM3;
+            currentDensityKgPerM3 -= ModuleGasCell.resourceInfo[ModuleGasCell.HYDROGEN].KgPerM3;
                 // calc the mass the envelpe needs to replace
             double m3eAtmAtT = vessel.GetTotalMass() / (currentDensityKgPerM3 * ModuleGasCell.liftMultiplier);
 
@@ -337,7 +337,7 @@ namespace Aerostat
                 for (int j = 0; j < cellList.Length; j++)
                 {
                     // Cells holding atmosphere count neither as volume nor as lift gas.
-                    if ((cellList[j].gasIndex != (int)ModuleGasCell.engGasType.atmosphere) &&
+                    if ((cellList[j].gasIndex != ModuleGasCell.ATMOSPHERE) &&
                         (EditorLogic.SortedShipList.IndexOf(cellList[j].part) >= 0))
                     {
                         totalVolume += (float)cellList[j].cellVolume;
@@ -349,7 +349,7 @@ namespace Aerostat
                     PartResourceList prl = (PartResourceList)EditorLogic.SortedShipList[j].Resources;
                     if (prl != null)
                     {
-                        PartResource pr = prl.Get(ModuleGasCell.resourceInfo[(int)ModuleGasCell.engGasType.hydrogen].id);
+                        PartResource pr = prl.Get(ModuleGasCell.resourceInfo[ModuleGasCell.HYDROGEN].id);
                         if (pr != null)
                             totalLiftGas += (float)pr.amount;
                     }
@@ -358,7 +358,7 @@ namespace Aerostat
                 // Editor lift uses the selected body's sea-level density less hydrogen density;
                 // currentBody must be set, which GetPlanetsWithAtmosphereList does only when an
                 // atmosphere body exists.
-                double rho = currentBody.atmDensityASL - ModuleGasCell.resourceInfo[(int)ModuleGasCell.engGasType.hydrogen].KgPerM3;
+                double rho = currentBody.atmDensityASL - ModuleGasCell.resourceInfo[ModuleGasCell.HYDROGEN].KgPerM3;
                 // The 0.001 factor turns kilograms into tons, the unit the mass display uses.
                 totalLift = (float)((totalVolume * rho * 0.001) * ModuleGasCell.liftMultiplier);
             }
@@ -386,11 +386,11 @@ namespace Aerostat
                 GameEvents.onVesselWasModified.Add(VesselModifiedEvent);
 
                 // The part gets an atmosphere resource with room for 4 units if it has none.
-                IntakeAtm = part.Resources.Get(ModuleGasCell.resourceInfo[(int)ModuleGasCell.engGasType.atmosphere].id);
+                IntakeAtm = part.Resources.Get(ModuleGasCell.resourceInfo[ModuleGasCell.ATMOSPHERE].id);
                 if (IntakeAtm == null)
                 {
                     ConfigNode cN = new ConfigNode("RESOURCE");
-                    cN.AddValue("name", ModuleGasCell.resourceInfo[(int)ModuleGasCell.engGasType.atmosphere].name);
+                    cN.AddValue("name", ModuleGasCell.resourceInfo[ModuleGasCell.ATMOSPHERE].name);
                     cN.AddValue("maxAmount", "4");
                     cN.AddValue("amount", 0.0f);
                     cN.AddValue("flowState", "true");
@@ -417,7 +417,7 @@ namespace Aerostat
                     HoldPressure();
                 if (IntakeAtm == null)
                 {
-                    IntakeAtm = part.Resources.Get(ModuleGasCell.resourceInfo[(int)ModuleGasCell.engGasType.atmosphere].id);
+                    IntakeAtm = part.Resources.Get(ModuleGasCell.resourceInfo[ModuleGasCell.ATMOSPHERE].id);
                     if (IntakeAtm == null)
                         return;
                 }
