@@ -26,7 +26,7 @@ namespace Aerostat
         id = resource.id;
         // Resource density is in tonnes per m3; 1 t/m3 is 1000 kg/m3.
         KgPerM3 = resource.density * 1000 /* 1 T/m³ = 1 Kg/L = 1000 Kg/m³ */;
-        KgPerMole = KgPerM3 * MOLES_PER_M3;
+        KgPerMole = KgPerM3 / MOLES_PER_M3;
       }
     }
 
