@@ -122,12 +122,17 @@ namespace Aerostat
 
     public const double PUMP_CHARGE_PER_MOLE = 0.01;
 
+    // The cell's own Lift and Ballonet buttons step by the envelope's starting step.
+    public const float STEP_MOLES = 1000.0f;
+
     static string modTag = "[GasCell] ";
 
+    [KSPEvent(active = true, guiActive = true, guiActiveEditor = true, guiName = "Lift Gas")]
     public void changeGas()
     {
       // Cycles 0..3, including Vacuum; with MAX_GAS 4, index 3 wraps back to 0.
       gasIndex = (gasIndex + 1) % MAX_GAS;
+      SwapResource(gasIndex);
       Events["changeGas"].guiName = "Lift Gas: " + resourceInfo[gasIndex].name;
 
       // Only a hydrogen cell can add to an explosion.
@@ -146,6 +151,36 @@ namespace Aerostat
       Events["IncBallonet"].active = (gasIndex != (int)RESOURCES.VACUUM);
       Events["DecBallonet"].guiActive = (gasIndex != (int)RESOURCES.VACUUM);
       Events["DecBallonet"].active = (gasIndex != (int)RESOURCES.VACUUM);
+    }
+
+    [KSPEvent(active = true, guiActive = true, guiName = "Lift+")]
+    public void IncLift()
+    {
+      StepTargetMoles(STEP_MOLES);
+    }
+
+    [KSPEvent(active = true, guiActive = true, guiName = "Lift-")]
+    public void DecLift()
+    {
+      StepTargetMoles(-STEP_MOLES);
+    }
+
+    [KSPEvent(active = true, guiActive = true, guiName = "Ballonet+")]
+    public void IncBallonet()
+    {
+      StepTargetMoles(STEP_MOLES);
+    }
+
+    [KSPEvent(active = true, guiActive = true, guiName = "Ballonet-")]
+    public void DecBallonet()
+    {
+      StepTargetMoles(-STEP_MOLES);
+    }
+
+    // Steps this cell's target, never below 0.
+    void StepTargetMoles(float moles)
+    {
+      targetMoles = Math.Max(targetMoles + moles, 0.0f);
     }
 
     protected static System.Random rand = null;
