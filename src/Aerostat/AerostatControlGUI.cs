@@ -23,7 +23,9 @@ namespace Aerostat
     UnityEngine.GUIStyle toggleStyle;
 
     float totalBouyancy;
-    float[] totalVolume = new float[2];
+    float trim;
+    float rate;
+    float altitude;
 
     /// <summary>
     /// Setting this registers or unregisters OnDraw at queueSpot, so repeated true assignments add
@@ -102,6 +104,21 @@ namespace Aerostat
     public void SetDisplayBouyancy(float newTotalBouyancy)
     {
       totalBouyancy = newTotalBouyancy;
+    }
+
+    public void SetDisplayTrim(float newTrim)
+    {
+      trim = newTrim;
+    }
+
+    public void SetDisplayRate(float newRate)
+    {
+      rate = newRate;
+    }
+
+    public void SetDisplayAltitude(float newAltitude)
+    {
+      altitude = newAltitude;
     }
 
     public void SetDisplayPressure(int envIndex, float value)
@@ -201,11 +218,11 @@ namespace Aerostat
       // First column: summary labels stacked from the top.
       left = 5;
       top = deltaTop;
-      AddLabel(" Vol " + totalVolume[0].ToString("F0") + " m³", deltaLeft, deltaTop );
+      AddLabel(" Vol " + Params[0].volume.ToString("F0") + " m³", deltaLeft, deltaTop );
       AddLabel("Bouy " + totalBouyancy.ToString("F3") + " KN", deltaLeft, deltaTop );
-      AddLabel("Trim +3°", deltaLeft, deltaTop );
-      AddLabel("Rate +0.341 m/s", deltaLeft, deltaTop );
-      AddLabel(" Alt 1234 m", deltaLeft, deltaTop );
+      AddLabel("Trim " + trim.ToString("+0;-0;0") + "°", deltaLeft, deltaTop );
+      AddLabel("Rate " + rate.ToString("+0.000;-0.000;0.000") + " m/s", deltaLeft, deltaTop );
+      AddLabel(" Alt " + altitude.ToString("F0") + " m", deltaLeft, deltaTop );
 
 
       // Later columns start one column width to the right.

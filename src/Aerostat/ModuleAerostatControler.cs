@@ -48,6 +48,7 @@ namespace Aerostat
         [KSPField(isPersistant = true)]
         private bool holdAltitude = false;
 
+        [KSPField(guiActive = false, guiActiveEditor = false, guiFormat = "F0", guiName = "Set Altitude", guiUnits = " m")]
         private double altitudeSet = 0.0d;
 
         [KSPField(guiActive = true, guiActiveEditor = true, guiFormat = "F3", guiName = "Mass", guiUnits = " Tons")]
@@ -68,6 +69,7 @@ namespace Aerostat
         [KSPField(guiActive = true, guiActiveEditor = false, guiFormat = "f1", guiName = "Trim", guiUnits = "Deg")]
         public float trim = 0.0f;
 
+        [KSPEvent(active = true, guiActive = true, guiActiveEditor = false, guiName = "Trim Hold On")]
         public void toggleMaintainTrim()
         {
             MaintainTrim = !MaintainTrim;
@@ -76,6 +78,7 @@ namespace Aerostat
             else
                 Events["toggleMaintainTrim"].guiName = "Trim Hold On";
         }
+        [KSPEvent(active = true, guiActive = true, guiActiveEditor = false, guiName = "Pres Hold On")]
         public void toggleMaintainPa()
         {
              MaintainPa = !MaintainPa;
@@ -108,6 +111,7 @@ namespace Aerostat
                 Events["togglePreventVenting"].guiName = "Venting On";
         }
 
+        [KSPEvent(active = true, guiActive = true, guiActiveEditor = false, guiName = "GUI")]
         public void toggleGUI()
         {
             GUIWindow.guiVisible = !GUIWindow.guiVisible;
@@ -115,6 +119,7 @@ namespace Aerostat
             GUIWindow.guiVisible = true; // All Ways Visible
         }
 
+        [KSPEvent(active = true, guiActive = true, guiActiveEditor = false, guiName = "Altitude Off")]
         public void toggleAltitudeEvent()
         {
             Debug.Log(modTag + "-> toggleAltitudeEvent");
@@ -131,13 +136,14 @@ namespace Aerostat
             {
                 Events["toggleAltitudeEvent"].guiName = "Altitude Off";
             }
-            Events["altitudeSet"].guiActive = holdAltitude;
+            Fields["altitudeSet"].guiActive = holdAltitude;
             Events["AltitudePlusEvent"].guiActive = holdAltitude;
             Events["AltitudeMinusEvent"].guiActive = holdAltitude;
 
             Debug.Log("[AirshipControler] toggleAltitudeEvent ->");
         }
 
+        [KSPEvent(active = true, guiActive = true, guiActiveEditor = false, guiName = "Altitude +")]
         public void AltitudePlusEvent()
         {
             // Altitude changes in 100 m steps; retargeting happens only while the hold is on.
@@ -148,6 +154,7 @@ namespace Aerostat
             Events["toggleAltitudeEvent"].guiActive = true;
         }
 
+        [KSPEvent(active = true, guiActive = true, guiActiveEditor = false, guiName = "Altitude -")]
         public void AltitudeMinusEvent()
         {
             altitudeSet -= 100.0d;
@@ -455,20 +462,26 @@ namespace Aerostat
             }
 
             // now calc the total vertical lift of all gas cells...
-            totalLift = 0.0f;
+            CurLift = 0.0f;
             for (int j = 0; j < envelopeList.Count; j++)
             {
-                totalLift += envelopeList[j].lift;
+                CurLift += envelopeList[j].lift;
             }
 
             // Net buoyancy is total envelope lift minus local gravity times total mass.
-            totalBuoyancy = (float)(totalLift - FlightGlobals.getGeeForceAtPosition(part.bodyLiftLocalPosition).magnitude * totalMass);
+            totalBuoyancy = (float)(CurLift - FlightGlobals.getGeeForceAtPosition(part.bodyLiftLocalPosition).magnitude * totalMass);
             lastAltitude = (float)vessel.altitude;
             lastRate = rate;
             rate = (float)part.vessel.verticalSpeed;
             // Trim is the dot product of the ship up axis and the vessel's up vector times degrees
             // per radian, so it's a cosine scaled to degrees rather than a true angle.
             trim = (float)(Vector3d.Dot(FlightGlobals.ship_upAxis, vessel.GetTransform().up) * RadToDeg);
+
+            GUIWindow.SetDisplayVolume(0, totalVolume);
+            GUIWindow.SetDisplayBouyancy(totalBuoyancy);
+            GUIWindow.SetDisplayTrim(trim);
+            GUIWindow.SetDisplayRate(rate);
+            GUIWindow.SetDisplayAltitude((float)lastAltitude);
         }
     }
 }
