@@ -100,6 +100,9 @@ public class Game
         UpdateAtmosphere();
         foreach (PartModule m in parts.SelectMany(p => p.Modules).ToList())
             m.OnStart(scene == GameScenes.EDITOR ? PartModule.StartState.Editor : PartModule.StartState.Landed);
+        // In flight the first frame follows the start, before the player can press anything.
+        if (vessel != null)
+            Frame();
         return scene == GameScenes.EDITOR ? "craft loaded into the editor" : "craft on " + home.name + "'s ground";
     }
 
@@ -216,13 +219,17 @@ public class Game
                 vessel.verticalSpeed = Math.Max(vessel.verticalSpeed, 0);
             }
             home.position = new Vector3d(0, -(home.Radius + vessel.altitude), 0);
-
-            foreach (PartModule m in parts.SelectMany(p => p.Modules).ToList())
-                m.OnUpdate();
+            Frame();
         }
         if (vessel == null)
             return ticks + " ticks";
         return string.Format("altitude {0:F1} m, vertical speed {1:F3} m/s", vessel.altitude, vessel.verticalSpeed);
+    }
+
+    void Frame()
+    {
+        foreach (PartModule m in parts.SelectMany(p => p.Modules).ToList())
+            m.OnUpdate();
     }
 
     static bool Shown(BaseEvent e)
