@@ -1,0 +1,126 @@
+using System;
+using Aerostat;
+using Xunit;
+
+public class ControllerTests
+{
+    [Fact]
+    public void FlightDisplayFollowsTheCraft()
+    {
+        Game game = Craft.Load(GameScenes.FLIGHT);
+        game.Click("StepUp");
+        game.Click("Up");
+        game.Run(800);
+        ModuleAerostatControler c = game.Controller();
+        Assert.Equal(game.vessel.GetTotalMass(), c.Value("totalMass"), 5);
+        Assert.Equal(game.Envelope().lift, c.Value("CurLift"), 3);
+        Assert.Equal(2000, c.Value("totalVolume"));
+        Assert.Equal(game.Cell(0).pressureDifferential, c.Value("maxPressureDiff"), 3);
+        Assert.Equal(game.vessel.verticalSpeed, c.Value("rate"), 3);
+        Assert.Equal(57.3, c.Value("trim"), 1);
+    }
+
+    [Fact]
+    public void EditorShowsTheCraftForTheChosenBody()
+    {
+        Game game = Craft.Load(GameScenes.EDITOR);
+        ModuleAerostatControler c = game.Controller();
+        game.Run(1);
+        Assert.Equal(EditorLogic.fetch.ship.GetTotalMass(), c.Value("totalMass"), 5);
+        Assert.Equal(3000, c.Value("totalLiftGas"));
+        Assert.Equal(2000, c.Value("totalVolume"));
+        double h2 = ModuleGasCell.resourceInfo[ModuleGasCell.HYDROGEN].KgPerM3;
+        Assert.Equal(2000 * (FlightGlobals.Bodies[1].atmDensityASL - h2) * 0.001, c.Value("totalLift"), 3);
+
+        Assert.Equal("pressed Body(Kerbin) (now Body(Duna))", game.Click("toggleBody"));
+        game.Run(1);
+        Assert.Equal(2000 * (FlightGlobals.Bodies[3].atmDensityASL - h2) * 0.001, c.Value("totalLift"), 3);
+        Assert.Equal("pressed Body(Duna) (now Body(Kerbin))", game.Click("toggleBody"));
+    }
+
+    [Fact]
+    public void PressureHoldRetargetsBallonetsThenLiftCellsWhenNoPressure()
+    {
+        Game game = Craft.Load(GameScenes.FLIGHT);
+        Assert.Equal("pressed Pres Hold On (now Pres Hold Off)", game.Click("toggleMaintainPa"));
+        double perM3 = 700 / (ModuleGasCell.R * game.parts[1].temperature);
+        game.Run(1);
+        Assert.Equal(500 * perM3, game.Cell(1).targetMoles, 2);
+        Assert.Equal(0, game.Cell(0).targetMoles);
+        game.Run(1);
+        Assert.Equal(2000 * perM3, game.Cell(0).targetMoles, 2);
+    }
+
+    [Fact]
+    public void PressureHoldLeavesTargetsOutOfBand()
+    {
+        Game game = Craft.Load(GameScenes.FLIGHT);
+        game.Fill(0, 2100);
+        game.Run(2);
+        Assert.True(game.Envelope().Pressure() > 800);
+        float target = game.Cell(0).targetMoles;
+        game.Click("toggleMaintainPa");
+        game.Run(1);
+        Assert.Equal(target, game.Cell(0).targetMoles);
+        Assert.Equal(0, game.Cell(1).targetMoles);
+    }
+
+    [Fact]
+    public void AltitudeHoldRetargetsForTheSetAltitudeIn100mSteps()
+    {
+        Game game = Craft.Load(GameScenes.FLIGHT);
+        ModuleAerostatControler c = game.Controller();
+        Assert.Equal("pressed Altitude Off (now Altitude On)", game.Click("toggleAltitudeEvent"));
+        Assert.True(c.Fields["altitudeSet"].guiActive);
+        float atGround = game.Cell(0).targetMoles;
+        Assert.True(atGround > 0);
+
+        game.Click("AltitudePlusEvent");
+        Assert.Equal(100, c.Value("altitudeSet"));
+        float at100 = game.Cell(0).targetMoles;
+        Assert.NotEqual(atGround, at100);
+        game.Click("AltitudeMinusEvent");
+        Assert.Equal(atGround, game.Cell(0).targetMoles);
+
+        game.Click("toggleAltitudeEvent");
+        Assert.False(c.Fields["altitudeSet"].guiActive);
+        Assert.Equal("no shown button AltitudePlusEvent", game.Click("AltitudePlusEvent"));
+    }
+
+    [Fact]
+    public void VentingAndTrimSwitchesFlipTheirLabels()
+    {
+        Game game = Craft.Load(GameScenes.FLIGHT);
+        Assert.Equal("pressed Venting On (now Venting Off)", game.Click("togglePreventVenting"));
+        Assert.Equal("pressed Venting Off (now Venting On)", game.Click("togglePreventVenting"));
+        Assert.Equal("pressed Trim Hold On (now Trim Hold Off)", game.Click("toggleMaintainTrim"));
+        Assert.Equal("pressed Trim Hold Off (now Trim Hold On)", game.Click("toggleMaintainTrim"));
+    }
+
+    [Fact]
+    public void StatusWindowShowsWhatTheControllerWorksOut()
+    {
+        Game game = Craft.Load(GameScenes.FLIGHT);
+        game.Click("toggleGUI");
+        game.Click("StepUp");
+        game.Click("Up");
+        game.Run(800);
+        ModuleAerostatControler c = game.Controller();
+        string window = game.Gui();
+        Assert.Contains(" Vol 2000 m³", window);
+        Assert.Contains("Bouy " + c.totalBuoyancy.ToString("F3") + " KN", window);
+        Assert.Contains("Trim +57°", window);
+        Assert.Contains("Rate " + c.rate.ToString("+0.000") + " m/s", window);
+        Assert.Contains(" Alt " + game.vessel.altitude.ToString("F0") + " m", window);
+    }
+
+    [Fact]
+    public void AModifiedVesselIsSearchedAgain()
+    {
+        Game game = Craft.Load(GameScenes.FLIGHT);
+        ModuleAerostatControler c = game.Controller();
+        Assert.Equal("envelope detached", game.Detach("envelope"));
+        game.Run(1);
+        Assert.Equal(0, c.Value("totalVolume"));
+    }
+}
