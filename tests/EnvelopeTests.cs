@@ -43,8 +43,14 @@ public class EnvelopeTests
     }
 
     [Fact]
-    public void AFullBallonetKeepsItsOwnPressureAndLeavesTheSharedVolume()
+    public void ABallonetIsFullOnlyWhenItsAirFillsItAtTheSharedPressure()
     {
+        Game air = Craft.Load(GameScenes.FLIGHT);
+        air.Fill(1, 100);
+        air.Run(2);
+        Assert.Equal(100, air.Cell(1).gasVolume, 0);
+        Assert.InRange(air.Envelope().lift, -10, 10);
+
         Game game = Craft.Load(GameScenes.FLIGHT);
         game.Fill(0, 1000);
         game.Fill(1, 600);

@@ -286,6 +286,8 @@ namespace Aerostat
 
             // Calc What the pressure is for the total gas volume
             double pScratch = gasCells[0].calcPressure(currentGasMoles, totalVolume);
+            if (pScratch < gasCells[0].AmbientPressure())
+                pScratch = gasCells[0].AmbientPressure();
             do
             {
                 reorg = true;
