@@ -149,7 +149,7 @@ public class Game
 
         Part tank = AddPart("tank", 0.2f);
         AddResource(tank, "Hydrogen", 3000);
-        AddResource(tank, "ElectricCharge", 2);
+        AddResource(tank, "ElectricCharge", 10);
     }
 
     Part AddPart(string name, float mass)
