@@ -32,7 +32,7 @@ while ((line = Console.ReadLine()) != null)
     }
     catch (Exception e)
     {
-        Console.WriteLine("error: " + e);
+        Console.WriteLine("error: " + e.Message);
     }
 }
 return 0;
