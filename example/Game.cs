@@ -149,7 +149,7 @@ public class Game
 
         Part tank = AddPart("tank", 0.2f);
         AddResource(tank, "Hydrogen", 3000);
-        AddResource(tank, "ElectricCharge", 10);
+        AddResource(tank, "ElectricCharge", 50);
     }
 
     Part AddPart(string name, float mass)

@@ -8,9 +8,8 @@ public class ControllerTests
     public void FlightDisplayFollowsTheCraft()
     {
         Game game = Craft.Load(GameScenes.FLIGHT);
-        game.Click("StepUp");
-        game.Click("Up");
-        game.Run(800);
+        game.Fill(0, 1200);
+        game.Run(300);
         ModuleAerostatControler c = game.Controller();
         Assert.Equal(game.vessel.GetTotalMass(), c.Value("totalMass"), 5);
         Assert.Equal(game.Envelope().lift, c.Value("CurLift"), 3);
@@ -102,9 +101,8 @@ public class ControllerTests
     {
         Game game = Craft.Load(GameScenes.FLIGHT);
         game.Click("toggleGUI");
-        game.Click("StepUp");
-        game.Click("Up");
-        game.Run(800);
+        game.Fill(0, 1200);
+        game.Run(300);
         ModuleAerostatControler c = game.Controller();
         string window = game.Gui();
         Assert.Contains(" Vol 2000 m³", window);

@@ -28,16 +28,16 @@ public class EnvelopeTests
     public void EnoughLiftGasRaisesTheCraftAndTooLittleLeavesItDown()
     {
         Game little = Craft.Load(GameScenes.FLIGHT);
-        little.Click("Up");
+        little.Fill(0, 500);
         little.Run(300);
-        Assert.True(little.Envelope().lift > 0);
+        double weight = little.vessel.GetTotalMass() * 9.81;
+        Assert.InRange(little.Envelope().lift, weight / 2, weight);
         Assert.Equal(0, little.vessel.altitude);
 
         Game enough = Craft.Load(GameScenes.FLIGHT);
-        enough.Click("StepUp");
-        enough.Click("Up");
-        enough.Run(800);
-        Assert.True(enough.Envelope().lift * 0.01 > enough.vessel.GetTotalMass() * 9.81);
+        enough.Fill(0, 1200);
+        enough.Run(300);
+        Assert.True(enough.Envelope().lift > enough.vessel.GetTotalMass() * 9.81);
         Assert.True(enough.vessel.altitude > 0 && enough.vessel.verticalSpeed > 0);
         Assert.Equal(enough.Cell(0).pressureDifferential, enough.Cell(1).pressureDifferential);
     }
@@ -49,7 +49,7 @@ public class EnvelopeTests
         air.Fill(1, 100);
         air.Run(2);
         Assert.Equal(100, air.Cell(1).gasVolume, 0);
-        Assert.InRange(air.Envelope().lift, -10, 10);
+        Assert.InRange(air.Envelope().lift, -0.01, 0.01);
 
         Game game = Craft.Load(GameScenes.FLIGHT);
         game.Fill(0, 1000);

@@ -12,7 +12,7 @@ public class GasCellTests
         game.Run(10);
         Assert.Equal(10 * Craft.TickFill, game.Cell(0).Value("gasMoles"), 1);
         Assert.Equal(3000 - 10 * Craft.TickFill * ModuleGasCell.M3_PER_MOLE, game.Store(2, "Hydrogen").amount, 3);
-        Assert.Equal(10 - 10 * Craft.TickFill * 0.01 * 0.02, game.Store(2, "ElectricCharge").amount, 5);
+        Assert.Equal(50 - 10 * Craft.TickFill * 0.01 * 0.02, game.Store(2, "ElectricCharge").amount, 5);
     }
 
     [Fact]

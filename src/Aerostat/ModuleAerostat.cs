@@ -176,15 +176,15 @@ namespace Aerostat
 
                 Vector3 pos = part.rigidbody.worldCenterOfMass;
  
-                // Lift is displaced air mass minus gas mass, times local gravity: 1000 m3 at 1.2
-                // kg/m3 with 100 kg of gas under 9.81 m/s2 gives 10791.
+                // Lift is displaced air mass minus gas mass, times local gravity, in kN: 1000 m3 at
+                // 1.2 kg/m3 with 100 kg of gas under 9.81 m/s2 gives 10.791.
                 lift = (float)((
                     totalCellVolume * part.atmDensity -
-                    totalGasMass) * FlightGlobals.getGeeForceAtPosition(pos).magnitude);
+                    totalGasMass) * FlightGlobals.getGeeForceAtPosition(pos).magnitude * 0.001);
 
-                // The force is scaled by 0.01 before it is applied along the vessel's up axis, so
-                // the displayed lift and the applied force differ by that factor.
-                Vector3 l = (Vector3)(vessel.upAxis * lift * 0.01);
+                // The force, in kN like the part masses in tonnes, is the lift along the vessel's
+                // up axis.
+                Vector3 l = (Vector3)(vessel.upAxis * lift);
 
                 part.rigidbody.AddForceAtPosition(l, pos, ForceMode.Force);
             }
