@@ -184,7 +184,7 @@ public class Game
         {
             p.staticPressureAtm = home.GetPressure(altitude) / 101.325;
             p.temperature = home.GetTemperature(altitude);
-            p.atmDensity = home.GetDensity(home.GetPressure(altitude) * 1000, p.temperature);
+            p.atmDensity = home.GetDensity(home.GetPressure(altitude), p.temperature);
         }
     }
 

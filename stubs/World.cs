@@ -86,7 +86,7 @@ public class CelestialBody
 
     public double atmDensityASL
     {
-        get { return GetDensity(seaLevelPressure * 1000, seaLevelTemperature); }
+        get { return GetDensity(seaLevelPressure, seaLevelTemperature); }
     }
 
     /// <summary>
@@ -103,11 +103,11 @@ public class CelestialBody
     }
 
     /// <summary>
-    /// kg/m3 of its air at a pressure in Pa and a temperature in K.
+    /// kg/m3 of its air at a pressure in kPa and a temperature in K.
     /// </summary>
     public double GetDensity(double pressure, double temperature)
     {
-        return pressure * molarMass / (R * temperature);
+        return pressure * 1000 * molarMass / (R * temperature);
     }
 }
 

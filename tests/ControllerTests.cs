@@ -72,7 +72,11 @@ public class ControllerTests
         Assert.Equal("pressed Altitude Off (now Altitude On)", game.Click("toggleAltitudeEvent"));
         Assert.True(c.Fields["altitudeSet"].guiActive);
         float atGround = game.Cell(0).targetMoles;
-        Assert.True(atGround > 0);
+        // At the set altitude, the ground, the lift cell's target carries the craft, and the
+        // ballonet's fills the share of the envelope that the lift gas leaves.
+        double lift = ModuleGasCell.calcVolume(atGround, game.parts[0].temperature, 101325) / 2000;
+        double ballonet = ModuleGasCell.calcVolume(game.Cell(1).targetMoles, game.parts[0].temperature, 101325) / 500;
+        Assert.Equal(1, lift + ballonet, 2);
 
         game.Click("AltitudePlusEvent");
         Assert.Equal(100, c.Value("altitudeSet"));
@@ -80,6 +84,10 @@ public class ControllerTests
         Assert.NotEqual(atGround, at100);
         game.Click("AltitudeMinusEvent");
         Assert.Equal(atGround, game.Cell(0).targetMoles);
+        double weight = game.vessel.GetTotalMass() * 9.81;
+        game.Store(0, "Hydrogen").amount = atGround / ModuleGasCell.MOLES_PER_M3;
+        game.Run(2);
+        Assert.InRange(game.Envelope().lift, weight * 0.95, weight * 1.05);
 
         game.Click("toggleAltitudeEvent");
         Assert.False(c.Fields["altitudeSet"].guiActive);

@@ -200,12 +200,13 @@ namespace Aerostat
             // GetPressure gives kilopascals here; times 1000 gives pascals for the gas law.
             double currentPressirePascals = vessel.mainBody.GetPressure(setAltitude) * 1000.0d;
             double currentTemperatureKelvin = vessel.mainBody.GetTemperature(setAltitude);
-            double currentDensityKgPerM3 = vessel.mainBody.GetDensity(currentPressirePascals, currentTemperatureKelvin);
+            // GetDensity takes kilopascals, as GetPressure gives them.
+            double currentDensityKgPerM3 = vessel.mainBody.GetDensity(currentPressirePascals * 0.001d, currentTemperatureKelvin);
 
                 // remove the density of the envelope gas
             currentDensityKgPerM3 -= ModuleGasCell.resourceInfo[ModuleGasCell.HYDROGEN].KgPerM3;
-                // calc the mass the envelpe needs to replace
-            double m3eAtmAtT = vessel.GetTotalMass() / (currentDensityKgPerM3 * ModuleGasCell.liftMultiplier);
+                // calc the mass the envelpe needs to replace, the vessel's tonnes in kilograms
+            double m3eAtmAtT = vessel.GetTotalMass() * 1000.0d / (currentDensityKgPerM3 * ModuleGasCell.liftMultiplier);
 
                 // Calc Gas Moles at T
             double calcMoles = currentPressirePascals * m3eAtmAtT / (ModuleGasCell.R * currentTemperatureKelvin);
@@ -231,10 +232,10 @@ namespace Aerostat
                     {
                         gasVolume = vPer * cellList[j].cellVolume;
                         cellList[j].targetMoles = (float)(gasVolume * molesPer);
-                        if (cellList[j] != null)
+                        if (!cellList[j].liftCell)
                         {
-                            // This overwrites the target set just above with the moles for the
-                            // cell's unfilled volume.
+                            // A ballonet instead takes the moles for the volume that the lift gas
+                            // leaves unfilled.
                             cellList[j].targetMoles = (float)ModuleGasCell.calcMoles(currentPressirePascals, 
                                                                 cellList[j].cellVolume - gasVolume, 
                                                                 currentTemperatureKelvin);
