@@ -42,7 +42,7 @@ public class ControllerTests
     {
         Game game = Craft.Load(GameScenes.FLIGHT);
         Assert.Equal("pressed Pres Hold On (now Pres Hold Off)", game.Click("toggleMaintainPa"));
-        double perM3 = 700 / (ModuleGasCell.R * game.parts[1].temperature);
+        double perM3 = (101325 + 700) / (ModuleGasCell.R * game.parts[1].temperature);
         game.Run(1);
         Assert.Equal(500 * perM3, game.Cell(1).targetMoles, 2);
         Assert.Equal(0, game.Cell(0).targetMoles);

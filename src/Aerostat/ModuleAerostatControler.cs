@@ -297,26 +297,25 @@ namespace Aerostat
                             if (!cellList[j].liftCell)
                             {
                                 d4++;
-                                // Ballonet target is the moles that hold 700 Pa in the cell volume
-                                // at part temperature (n = PV/RT).
-                                molesRequired = (float)((targetPressure * cellList[j].cellVolume) / (ModuleGasCell.R * part.temperature));
+                                // Ballonet target is the moles that hold 700 Pa above ambient in the
+                                // cell volume at part temperature (n = PV/RT).
+                                molesRequired = (float)(((cellList[j].AmbientPressure() + targetPressure) * cellList[j].cellVolume) / (ModuleGasCell.R * part.temperature));
 
-                                aChanged = Math.Abs(cellList[j].targetMoles - molesRequired) > 1.0f;
-                                if (aChanged)
+                                if (Math.Abs(cellList[j].targetMoles - molesRequired) > 1.0f)
                                 {
+                                    aChanged = true;
                                     cellList[j].targetMoles = molesRequired;
                                 }
                             }
                         }
-                        // Only the last ballonet's change flag is checked here before lift cells
-                        // are retargeted.
+                        // Lift cells are retargeted only once no ballonet's target changed.
                         if(!aChanged)
                         {
                             for (int j = 0; j < cellList.Count; j++)
                             {
                                 if (cellList[j].liftCell)
                                 {
-                                    molesRequired = (float)((targetPressure * cellList[j].cellVolume) / (ModuleGasCell.R * part.temperature));
+                                    molesRequired = (float)(((cellList[j].AmbientPressure() + targetPressure) * cellList[j].cellVolume) / (ModuleGasCell.R * part.temperature));
                                     cellList[j].targetMoles = molesRequired;
                                 }
                             }
