@@ -25,9 +25,11 @@ while ((line = Console.ReadLine()) != null)
             case "click": Console.WriteLine(game.Click(w[1], w.Length > 2 ? int.Parse(w[2]) : 1)); break;
             case "show": Console.Write(game.Show()); break;
             case "gui": Console.Write(game.Gui()); break;
+            case "press": UnityEngine.GUI.click = w[1]; Console.Write(game.Gui()); break;
+            case "drag": UnityEngine.GUI.dragX = float.Parse(w[1]); UnityEngine.GUI.dragY = float.Parse(w[2]); Console.Write(game.Gui()); break;
             case "save": Console.WriteLine(game.Save()); break;
             case "detach": Console.WriteLine(game.Detach(w[1])); break;
-            default: Console.WriteLine("commands: editor, flight, run N, click NAME [K], show, gui, save, detach PART"); break;
+            default: Console.WriteLine("commands: editor, flight, run N, click NAME [K], show, gui, press TEXT, drag DX DY, save, detach PART"); break;
         }
     }
     catch (Exception e)

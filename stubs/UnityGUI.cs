@@ -1,6 +1,7 @@
 // Stand-in for the Unity engine's immediate-mode GUI (namespace UnityEngine): a plain renderer
 // that prints labels and window titles to standard output. Controls hand back the value they are
-// given and buttons are never pressed.
+// given; a button is pressed, or a window dragged, only when the host sets GUI.click or
+// GUI.dragX and dragY.
 using System;
 
 namespace UnityEngine
@@ -101,9 +102,24 @@ namespace UnityEngine
             Console.WriteLine(text);
         }
 
+        /// <summary>
+        /// The text of the button the player clicks: the next button drawn with it is pressed.
+        /// </summary>
+        public static string click;
+
+        /// <summary>
+        /// How far the player drags the next window that calls DragWindow.
+        /// </summary>
+        public static float dragX, dragY;
+
+        internal static bool dragged;
+
         public static bool Button(Rect position, string text)
         {
-            return false;
+            if (text != click)
+                return false;
+            click = null;
+            return true;
         }
 
         public static bool RepeatButton(Rect position, string text)
@@ -133,6 +149,7 @@ namespace UnityEngine
 
         public static void DragWindow(Rect position)
         {
+            dragged = true;
         }
     }
 
@@ -140,8 +157,15 @@ namespace UnityEngine
     {
         public static Rect Window(int id, Rect screenRect, GUI.WindowFunction func, string text)
         {
-            Console.WriteLine("[" + text + "]");
+            Console.WriteLine("[" + text + "] at " + screenRect.x + ", " + screenRect.y);
+            GUI.dragged = false;
             func(id);
+            if (GUI.dragged)
+            {
+                screenRect.x += GUI.dragX;
+                screenRect.y += GUI.dragY;
+                GUI.dragX = GUI.dragY = 0;
+            }
             return screenRect;
         }
     }

@@ -1,4 +1,5 @@
 using System;
+using System.Text.RegularExpressions;
 using Aerostat;
 using Xunit;
 
@@ -118,6 +119,18 @@ public class ControllerTests
         Assert.Contains("Trim +57°", window);
         Assert.Contains("Rate " + c.rate.ToString("+0.000") + " m/s", window);
         Assert.Contains(" Alt " + game.vessel.altitude.ToString("F0") + " m", window);
+        Assert.Single(Regex.Matches(window, "AeroStat"));
+
+        // Dragged, the window stays where it is put; closed with X and opened again, it is drawn once.
+        UnityEngine.GUI.dragX = 50;
+        UnityEngine.GUI.dragY = 30;
+        game.Gui();
+        Assert.StartsWith("[AeroStat] at 60, 40", game.Gui());
+        UnityEngine.GUI.click = "X";
+        game.Gui();
+        Assert.Equal("", game.Gui());
+        game.Click("toggleGUI");
+        Assert.Single(Regex.Matches(game.Gui(), "AeroStat"));
     }
 
     [Fact]

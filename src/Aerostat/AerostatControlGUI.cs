@@ -17,7 +17,7 @@ namespace Aerostat
     int windowID;
 
     UnityEngine.Rect dragRect = new UnityEngine.Rect(0, 0, WINDOW_WIDTH, 17);
-    UnityEngine.Rect windowRect;
+    UnityEngine.Rect windowRect = new UnityEngine.Rect(10, 10, WINDOW_WIDTH, WINDOW_HEIGHT);
     UnityEngine.GUIStyle labelStyle;
     UnityEngine.GUIStyle buttonStyle;
     UnityEngine.GUIStyle toggleStyle;
@@ -28,8 +28,7 @@ namespace Aerostat
     float altitude;
 
     /// <summary>
-    /// Setting this registers or unregisters OnDraw at queueSpot, so repeated true assignments add
-    /// OnDraw more than once.
+    /// Setting this true registers OnDraw at queueSpot once; setting it false unregisters it.
     /// </summary>
     public bool guiVisible
     {
@@ -39,6 +38,7 @@ namespace Aerostat
       }
       set
       {
+        if (_GUIVisible == value) { return; }
         _GUIVisible = value;
         if (_GUIVisible)
         {
@@ -74,17 +74,13 @@ namespace Aerostat
       style.fontSize = fontSize;
     }
     /// <summary>
-    /// Runs every GUI pass; the window position is reset to (10,10) each time, so any dragged
-    /// position lasts only one frame.
+    /// Runs every GUI pass; the window opens at (10,10) and stays where it is dragged.
     /// </summary>
     void OnDraw()
     { 
       int fontSize = 12;
-      // Clicking the close button clears _GUIVisible without unregistering, so this early return
-      // keeps the window hidden.
+      // Drawn only while visible.
       if (!_GUIVisible) return;
-
-      windowRect = new UnityEngine.Rect(10, 10, WINDOW_WIDTH, WINDOW_HEIGHT);
 
       InitStyle( ref labelStyle, UnityEngine.TextAnchor.MiddleLeft, true, UnityEngine.Color.yellow, UnityEngine.FontStyle.Bold, fontSize );
       InitStyle( ref buttonStyle, UnityEngine.TextAnchor.MiddleCenter, true, UnityEngine.Color.yellow, UnityEngine.FontStyle.Normal, fontSize );
@@ -212,7 +208,7 @@ namespace Aerostat
       UnityEngine.Debug.Log("RenderingManager X");
       if (UnityEngine.GUI.Button(new UnityEngine.Rect(fillX, 8, 17, 17), "X"))
       {
-        _GUIVisible = false;
+        guiVisible = false;
       }
 
       // First column: summary labels stacked from the top.
