@@ -17,7 +17,7 @@ public class ControllerTests
         Assert.Equal(2000, c.Value("totalVolume"));
         Assert.Equal(game.Cell(0).pressureDifferential, c.Value("maxPressureDiff"), 3);
         Assert.Equal(game.vessel.verticalSpeed, c.Value("rate"), 3);
-        Assert.Equal(57.3, c.Value("trim"), 1);
+        Assert.Equal(90, c.Value("trim"), 1);
     }
 
     [Fact]
@@ -116,7 +116,7 @@ public class ControllerTests
         string window = game.Gui();
         Assert.Contains(" Vol 2000 m³", window);
         Assert.Contains("Bouy " + c.totalBuoyancy.ToString("F3") + " KN", window);
-        Assert.Contains("Trim +57°", window);
+        Assert.Contains("Trim +90°", window);
         Assert.Contains("Rate " + c.rate.ToString("+0.000") + " m/s", window);
         Assert.Contains(" Alt " + game.vessel.altitude.ToString("F0") + " m", window);
         Assert.Single(Regex.Matches(window, "AeroStat"));

@@ -40,6 +40,8 @@ namespace Aerostat
                 // float.Parse uses the current culture and throws on a malformed stored value.
                 liftMultiplier = float.Parse(gameNode.GetValue("liftMultiplier"));
             }
+            else
+                liftMultiplier = 1f;
         }
 
         private static float liftMultiplier = 1f;

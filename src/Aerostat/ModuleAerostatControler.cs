@@ -473,9 +473,9 @@ namespace Aerostat
             lastAltitude = (float)vessel.altitude;
             lastRate = rate;
             rate = (float)part.vessel.verticalSpeed;
-            // Trim is the dot product of the ship up axis and the vessel's up vector times degrees
-            // per radian, so it's a cosine scaled to degrees rather than a true angle.
-            trim = (float)(Vector3d.Dot(FlightGlobals.ship_upAxis, vessel.GetTransform().up) * RadToDeg);
+            // Trim is the angle of the vessel's up vector above the horizontal: the arcsine of its dot
+            // product with the ship up axis, in degrees.
+            trim = (float)(Math.Asin(Vector3d.Dot(FlightGlobals.ship_upAxis, vessel.GetTransform().up)) * RadToDeg);
 
             GUIWindow.SetDisplayVolume(0, totalVolume);
             GUIWindow.SetDisplayBouyancy(totalBuoyancy);

@@ -270,9 +270,9 @@ namespace Aerostat
     {
       if (!configLoaded)
       {
+        configLoaded = true;
         LoadConstants();
         rand = new System.Random();
-        configLoaded = true;
       }
       PluginConfiguration config = PluginConfiguration.CreateForType<ModuleGasCell>();
       config.load();
