@@ -171,7 +171,7 @@ namespace Aerostat
                 for (int j = 0; j < gasCells.Count; j++)
                 {
                     totalCellVolume += gasCells[j].gasVolume;
-                    totalGasMass += (double)(gasCells[j].gasMoles * ModuleGasCell.resourceInfo[gasCells[j].gasIndex].KgPerMole);
+                    totalGasMass += gasCells[j].gasMoles * ModuleGasCell.resourceInfo[gasCells[j].gasIndex].KgPerMole;
                 }
 
                 Vector3 pos = part.rigidbody.worldCenterOfMass;
@@ -197,16 +197,16 @@ namespace Aerostat
                 Vector3 size = new Vector3();
                 // Drag cubes are rebuilt as a box with diameter scale on x and y and length scale
                 // on z, and every face area and depth is set to those scales.
-                size.x = size.y = (float)scaleDiameter;
-                size.z = (float)scaleLength;
+                size.x = size.y = scaleDiameter;
+                size.z = scaleLength;
                 dragCube.Size = size;
                 for (int i = 0; i < dragCube.Area.Length; i++)
                 {
-                    dragCube.Area[i] = (float)size.y;
+                    dragCube.Area[i] = size.y;
                 }
                 for (int i = 0; i < dragCube.Depth.Length; i++)
                 {
-                    dragCube.Depth[i] = (float)size.z;
+                    dragCube.Depth[i] = size.z;
                 }
             }
             part.DragCubes.ForceUpdate(true, true, false);
@@ -216,25 +216,25 @@ namespace Aerostat
         {
             // Mass scales with diameter times length and not with volume, so doubling the diameter
             // doubles the mass.
-            part.mass = originalMass * (float)scaleDiameter * (float)scaleLength;
+            part.mass = originalMass * scaleDiameter * scaleLength;
 
             modVerts = MFL[meshIndex].mesh.vertices;
             for (int j = 0; j < modVerts.GetLength(0); j++)
             {
                 // Vertices are rebuilt from the stored original copies each time, so repeated
                 // rescales don't compound; mesh y is the length axis.
-                modVerts[j].x = originalMesh[j].x * (float)scaleDiameter;
-                modVerts[j].y = originalMesh[j].y * (float)scaleLength;
-                modVerts[j].z = originalMesh[j].z * (float)scaleDiameter;
+                modVerts[j].x = originalMesh[j].x * scaleDiameter;
+                modVerts[j].y = originalMesh[j].y * scaleLength;
+                modVerts[j].z = originalMesh[j].z * scaleDiameter;
             }
             MFL[meshIndex].mesh.vertices = modVerts;
 
             modVerts = MFL[colliderIndex].mesh.vertices;
             for (int j = 0; j < modVerts.GetLength(0); j++)
             {
-                modVerts[j].x = originalCollider[j].x * (float)scaleDiameter;
-                modVerts[j].y = originalCollider[j].y * (float)scaleLength;
-                modVerts[j].z = originalCollider[j].z * (float)scaleDiameter;
+                modVerts[j].x = originalCollider[j].x * scaleDiameter;
+                modVerts[j].y = originalCollider[j].y * scaleLength;
+                modVerts[j].z = originalCollider[j].z * scaleDiameter;
             }
             MFL[colliderIndex].mesh.vertices = modVerts;
 
@@ -244,7 +244,7 @@ namespace Aerostat
             {
                 // Volume scales with diameter squared times length: diameter 2 and length 3 give
                 // 12 times originalVolume.
-                gasCells[j].cellVolume = originalVolume * (float)scaleDiameter * (float)scaleDiameter * (float)scaleLength;
+                gasCells[j].cellVolume = originalVolume * scaleDiameter * scaleDiameter * scaleLength;
                 gasCells[j].AddStorage();
             }
 

@@ -347,13 +347,13 @@ namespace Aerostat
                     if ((cellList[j].gasIndex != ModuleGasCell.ATMOSPHERE) &&
                         (EditorLogic.SortedShipList.IndexOf(cellList[j].part) >= 0))
                     {
-                        totalVolume += (float)cellList[j].cellVolume;
-                        totalLiftGas += (float)cellList[j].gasVolume;
+                        totalVolume += cellList[j].cellVolume;
+                        totalLiftGas += cellList[j].gasVolume;
                     }
                 }
                 for (int j = 0; j < EditorLogic.SortedShipList.Count; j++)
                 {
-                    PartResourceList prl = (PartResourceList)EditorLogic.SortedShipList[j].Resources;
+                    PartResourceList prl = EditorLogic.SortedShipList[j].Resources;
                     if (prl != null)
                     {
                         PartResource pr = prl.Get(ModuleGasCell.resourceInfo[ModuleGasCell.HYDROGEN].id);
@@ -470,7 +470,7 @@ namespace Aerostat
 
             // Net buoyancy is total envelope lift minus local gravity times total mass.
             totalBuoyancy = (float)(CurLift - FlightGlobals.getGeeForceAtPosition(part.bodyLiftLocalPosition).magnitude * totalMass);
-            lastAltitude = (float)vessel.altitude;
+            lastAltitude = vessel.altitude;
             lastRate = rate;
             rate = (float)part.vessel.verticalSpeed;
             // Trim is the angle of the vessel's up vector above the horizontal: the arcsine of its dot

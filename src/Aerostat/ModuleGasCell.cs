@@ -493,7 +493,7 @@ namespace Aerostat
         Charge = (float)part.RequestResource(electricID, ElectricToUse);   // Get the electricity
         // When short of charge the move is scaled down; e.g. half the charge moves half the moles.
         if (Charge < ElectricToUse)
-          moles = (float)((double)moles * (Charge / ElectricToUse));    // Work out how much we can move
+          moles = (float)(moles * (Charge / ElectricToUse));    // Work out how much we can move
       }
       moles = (float)MoveGas(moles);
 
@@ -529,7 +529,7 @@ namespace Aerostat
       // Caps the target at 90% of the relief pressure so the pump stops before the valve opens.
       if (pressureDifferential >= ERVPressure * ATM_TO_PA * 0.9)
       {
-        targetMoles = (float)Math.Min(gasMoles, targetMoles);   // Should never go through here again until pressure drops below the safety level
+        targetMoles = Math.Min(gasMoles, targetMoles);   // Should never go through here again until pressure drops below the safety level
         // further gas added will just fill the envelope so elevators/inflator can refill the cell
       }
     }
@@ -546,7 +546,7 @@ namespace Aerostat
 
       if (targetMoles != DISABLE_TARGET_FILL)
       {
-        deltaFill = (float)(targetMoles - gasMoles);
+        deltaFill = targetMoles - gasMoles;
 
         // Differences under 0.01 mol are snapped instead of pumped, avoiding endless tiny moves.
         if (Math.Abs(deltaFill) < MIN_ADJUST)
