@@ -179,8 +179,8 @@ namespace Aerostat
         Params[i].pressure = cells[i].gasCells[0].pressureDifferential;
         // Fill fraction, e.g. 30 m3 of gas in a 40 m3 cell gives 0.75.
         Params[i].fill     = cells[i].gasCells[0].gasVolume / cells[i].gasCells[0].cellVolume;
-        // A leak at or below 0.01 counts as intact, matching the gas cell's NOT_A_LEAK threshold.
-        Params[i].ruptured = cells[i].gasCells[0].gasLeak > 0.01f;
+        // A leak at or below NOT_A_LEAK counts as intact.
+        Params[i].ruptured = cells[i].gasCells[0].gasLeak > ModuleGasCell.NOT_A_LEAK;
         Params[i].venting  = cells[i].gasCells[0].venting;      
       }
     }

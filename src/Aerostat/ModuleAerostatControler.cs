@@ -140,7 +140,7 @@ namespace Aerostat
             Events["AltitudePlusEvent"].guiActive = holdAltitude;
             Events["AltitudeMinusEvent"].guiActive = holdAltitude;
 
-            Debug.Log("[AirshipControler] toggleAltitudeEvent ->");
+            Debug.Log(modTag + "toggleAltitudeEvent ->");
         }
 
         [KSPEvent(active = true, guiActive = true, guiActiveEditor = false, guiName = "Altitude +")]
