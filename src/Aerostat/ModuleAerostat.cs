@@ -375,11 +375,7 @@ namespace Aerostat
 
             originalMass = part.mass;
             part.GetComponentsInChildren<MeshFilter>(MFL);
-            originalMesh = new Vector3[MFL[meshIndex].mesh.vertices.Length];
-            // These keep references to the mesh vertex arrays, so the arrays allocated just above
-            // are discarded.
             originalMesh = MFL[meshIndex].mesh.vertices;
-            originalCollider = new Vector3[MFL[colliderIndex].mesh.vertices.Length];
             originalCollider = MFL[colliderIndex].mesh.vertices;
             part.GetComponentsInChildren<Transform>(TFL);
             originalScale = part.transform.GetChild(0).localScale;
